@@ -5,8 +5,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Utils;
 using UnityEngine;
 
