@@ -60,7 +60,7 @@ internal static class Host
         item.m_itemData.m_shared.m_name = name;
         item.m_itemData.m_shared.m_maxStackSize = 50;
         item.m_itemData.m_shared.m_icon = new Sprite();
-        ObjectDB.instance?.m_items.Add(item.gameObject);
+        ObjectDB.instance.m_items.Add(item.gameObject);
         return item;
     }
 

@@ -82,7 +82,7 @@ public class ZNetView : MonoBehaviour
 
     public void Register<T>(string name, Action<long, T> function) => m_functions[name] = function;
 
-    public void Register<T, TU>(string name, Action<long, T, TU> function) => m_functions[name] = function;
+    public void Register<T1, T2>(string name, Action<long, T1, T2> function) => m_functions[name] = function;
 
     public void Unregister(string name) => m_functions.Remove(name);
 
