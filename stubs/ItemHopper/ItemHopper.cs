@@ -88,11 +88,11 @@ namespace ValheimHopper.Logic
         public void PullItems()
         {
             ItemDrop.ItemData item = m_pullTarget?.GetItem();
-            Inventory inventory = GetComponent<Container>().GetInventory();
             if (item == null)
             {
                 return;
             }
+            Inventory inventory = GetComponent<Container>().GetInventory();
             for (int y = 0; y < inventory.GetHeight(); ++y)
             {
                 for (int x = 0; x < inventory.GetWidth(); ++x)
