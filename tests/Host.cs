@@ -15,8 +15,6 @@ namespace SurtlingFuelItemHopperFix.Tests;
 /// </summary>
 internal static class Host
 {
-    internal const string CoreFuelRpc = "RPC_SurtlingFuel_AddCoreFuel";
-    internal static readonly int CoreFuelKey = "SurtlingFuel_CoreFuel".GetStableHashCode();
     private static readonly StringWriter Output = new StringWriter();
     internal static readonly string LoadLog;
     internal static readonly ItemDrop Core;
@@ -70,7 +68,7 @@ internal static class Host
         var gameObject = new GameObject(prefab + "(Clone)");
         ZDO zdo = gameObject.AddComponent<ZNetView>().GetZDO();
         zdo.Set(ZDOVars.s_fuel, fuel);
-        zdo.Set(CoreFuelKey, coreFuel);
+        zdo.Set(Plugin.CoreFuelZdoKey, coreFuel);
         Smelter smelter = gameObject.AddComponent<Smelter>();
         smelter.m_fuelItem = Coal;
         smelter.m_allowedOre.Add("CopperOre");
@@ -82,7 +80,7 @@ internal static class Host
     internal static (float fuel, int coreFuel) FuelState(Component machine)
     {
         ZDO zdo = machine.GetComponent<ZNetView>().GetZDO();
-        return (zdo.GetFloat(ZDOVars.s_fuel), zdo.GetInt(CoreFuelKey));
+        return (zdo.GetFloat(ZDOVars.s_fuel), zdo.GetInt(Plugin.CoreFuelZdoKey));
     }
 
     internal static Hopper NewHopper(IPullTarget pullTarget = null)

@@ -170,11 +170,11 @@ public class JobTests
         Smelter kiln = Spawn("charcoal_kiln", 4f, 4);
         Assert.Equal((4f, 0), FuelState(kiln));
         Assert.Contains("Cleared stale SurtlingFuel core state from disallowed machine prefab 'charcoal_kiln'", TakeOutput());
-        Rpc(kiln, CoreFuelRpc, 3);
+        Rpc(kiln, Plugin.CoreFuelRpc, 3);
         Assert.Equal((4f, 0), FuelState(kiln));
 
         Smelter furnace = Spawn("blastfurnace");
-        Rpc(furnace, CoreFuelRpc, 3);
+        Rpc(furnace, Plugin.CoreFuelRpc, 3);
         Assert.Equal((3f, 3), FuelState(furnace));
     }
 
@@ -184,7 +184,7 @@ public class JobTests
         Smelter smelter = Spawn("smelter", 3f, 3);
         Smelter kiln = Spawn("charcoal_kiln", 3f);
         kiln.m_allowedOre.Add("Wood");
-        kiln.GetComponent<ZNetView>().GetZDO().Set(CoreFuelKey, 3);
+        kiln.GetComponent<ZNetView>().GetZDO().Set(Plugin.CoreFuelZdoKey, 3);
         Rpc(smelter, "RPC_AddOre", "CopperOre", false);
         Rpc(kiln, "RPC_AddOre", "Wood", false);
 
