@@ -16,8 +16,8 @@ namespace SurtlingFuelItemHopperFix
     /// furnace.
     /// </summary>
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-    [BepInDependency("com.dravitia.surtlingfuel", "1.4.0")]
-    [BepInDependency("com.ralmezo.valheim.ItemHopper", "2.0.0")]
+    [BepInDependency(SurtlingFuelGuid, "1.4.0")]
+    [BepInDependency(ItemHopperGuid, "2.0.0")]
     [BepInDependency(Jotunn.Main.ModGuid, "2.30.0")]
     [NetworkCompatibility(Jotunn.Utils.CompatibilityLevel.EveryoneMustHaveMod, Jotunn.Utils.VersionStrictness.Patch)]
     public sealed class Plugin : BaseUnityPlugin
@@ -110,7 +110,7 @@ namespace SurtlingFuelItemHopperFix
                 return;
             }
 
-            Logger.LogInfo("Loaded SurtlingFuel ItemHopper Fix 1.2.2. Core fuel is restricted to prefab names 'smelter' and 'blastfurnace'. "
+            Logger.LogInfo("Loaded " + PluginName + " " + PluginVersion + ". Core fuel is restricted to prefab names 'smelter' and 'blastfurnace'. "
                 + "Alternative hopper fuels: " + string.Join(", ", _alternativeFuelPrefabs) + ".");
         }
 
