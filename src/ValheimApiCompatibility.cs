@@ -151,9 +151,9 @@ internal static class ValheimApiCompatibility
                 return;
             }
 
-            ItemDrop.ItemData container = item.Clone();
-            container.m_stack = 1;
-            if (!AddInventoryItem(destination, container, 1, position.x, position.y))
+            ItemDrop.ItemData pulledItem = item.Clone();
+            pulledItem.m_stack = 1;
+            if (!AddInventoryItem(destination, pulledItem, 1, position.x, position.y))
             {
                 return;
             }
@@ -161,7 +161,7 @@ internal static class ValheimApiCompatibility
             // Honey is lowered only after the inventory accepted the item, so a full slot costs
             // nothing.
             view.GetZDO().Set(ZDOVars.s_level, honey - 1, false);
-            PreserveProvenance(destination, position, container);
+            PreserveProvenance(destination, position, pulledItem);
             return;
         }
 
@@ -186,9 +186,9 @@ internal static class ValheimApiCompatibility
                 return;
             }
 
-            ItemDrop.ItemData container = itemDrop.m_itemData.Clone();
-            container.m_stack = 1;
-            if (!AddInventoryItem(destination, container, 1, position.x, position.y))
+            ItemDrop.ItemData pulledItem = itemDrop.m_itemData.Clone();
+            pulledItem.m_stack = 1;
+            if (!AddInventoryItem(destination, pulledItem, 1, position.x, position.y))
             {
                 return;
             }
@@ -208,7 +208,7 @@ internal static class ValheimApiCompatibility
                 return;
             }
 
-            PreserveProvenance(destination, position, container);
+            PreserveProvenance(destination, position, pulledItem);
             return;
         }
 
