@@ -62,7 +62,7 @@ namespace SurtlingFuelItemHopperFix
         {
             Log = Logger;
 
-            var fuelList = new ConfigurationManagerAttributes { IsAdminOnly = true };
+            var fuelListAttributes = new ConfigurationManagerAttributes { IsAdminOnly = true };
             AdditionalFuelPrefabs = Config.Bind(
                 "Fuel",
                 "Additional Fuel Prefabs",
@@ -70,7 +70,7 @@ namespace SurtlingFuelItemHopperFix
                 new ConfigDescription(
                     "Comma-, semicolon-, or line-separated item prefab names that ItemHopper may feed as SurtlingFuel core fuel into the vanilla smelter and blast furnace only. SurtlingCore is always enabled. Coal is always ignored. Every listed item receives SurtlingFuel's configured fuel value and speed boost. [Synced with Server]",
                     null,
-                    fuelList));
+                    fuelListAttributes));
             RebuildAlternativeFuelSet();
             AdditionalFuelPrefabs.SettingChanged += OnFuelListChanged;
 
