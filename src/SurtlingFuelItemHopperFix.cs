@@ -441,7 +441,7 @@ namespace SurtlingFuelItemHopperFix
             }
             // Only the amount is sent. The owner checks it again in ReceiveCoreFuel, since the
             // fuel value may have changed before the RPC arrives.
-            nview.InvokeRPC(CoreFuelRpc, new object[] { amount });
+            nview.InvokeRPC(CoreFuelRpc, amount);
             return true;
         }
 
